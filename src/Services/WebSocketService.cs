@@ -50,12 +50,12 @@ public class WebSocketService
                 try
                 {
                     await socket.ConnectAsync(new Uri(_url), CancellationToken.None);
-                    Interlocked.Increment(ref _outage);
                     await SendOnAsync(socket, new JsonObject
                     {
                         ["t"] = "hello", ["pcId"] = _pcId, ["userId"] = _userId, ["sessionId"] = _sessionId, ["token"] = _token,
                     });
                     _socket = socket;
+                    Interlocked.Increment(ref _outage);
                     ConnectionStateChanged?.Invoke(true);
                     await ReceiveAsync(socket);
                 }
