@@ -179,21 +179,21 @@ public class Bridge
 
     private async void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
-        JsonObject? buffer;
+        JsonObject? request;
         try
         {
-            buffer = JsonNode.Parse(e.WebMessageAsJson)?.AsObject();
+            request = JsonNode.Parse(e.WebMessageAsJson)?.AsObject();
         }
         catch (Exception ex)
         {
             Logger.Log($"OnWebMessageReceived: failed to parse WebMessageAsJson='{e.WebMessageAsJson}': {ex.Message}");
             return;
         }
-        if (buffer is null) return;
+        if (request is null) return;
 
-        var hasId = buffer.TryGetPropertyValue("id", out var idNode) && idNode is not null;
-        var method = buffer["method"]?.GetValue<string>() ?? "";
-        var args = buffer["args"]?.AsArray() ?? new JsonArray();
+        var hasId = request.TryGetPropertyValue("id", out var idNode) && idNode is not null;
+        var method = request["method"]?.GetValue<string>() ?? "";
+        var args = request["args"]?.AsArray() ?? new JsonArray();
 
         object? result = null;
         string? error = null;
