@@ -253,11 +253,11 @@ public class Bridge
             case "launchApp":
                 if (!_hasActiveSession) return new { ok = false, error = "no_active_session" };
                 var ap = args.Count > 0 ? args[0]?.AsObject() : null;
-                var ok = _launch.LaunchApp(
+                var app = _launch.LaunchApp(
                     ap?["type"]?.GetValue<string>() ?? "",
                     ap?["target"]?.GetValue<string>() ?? "",
                     (ap?["args"] as JsonArray)?.Select(a => a?.GetValue<string>() ?? "").ToArray());
-                return new { ok = ok.Item1, error = ok.Item2 };
+                return new { ok = app.Item1, error = app.Item2 };
             case "sessionStarted":
                 _window.Unlock();
                 return null;
@@ -286,12 +286,12 @@ public class Bridge
                 // перезагрузится посреди сессии. При любой неудаче возвращаем {ok:false}.
                 if (_hasActiveSession) return new { ok = false, error = "session_active" };
                 var action = args.Count > 0 ? args[0]?.GetValue<string>() : null;
-                var rebootArg = action == "reboot";
+                var reboot = action == "reboot";
                 if (action is not ("reboot" or "shutdown")) return new { ok = false, error = "unknown_action" };
                 try
                 {
                     // `/r` (reboot) vs `/s` (shutdown) — оба мгновенно (`/t 0`).
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown", rebootArg ? "/r /t 0" : "/s /t 0")
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown", reboot ? "/r /t 0" : "/s /t 0")
                     {
                         UseShellExecute = false,
                     });
